@@ -26,7 +26,7 @@ namespace migrate_textbundle {
                 string assetsDirFullpath = Path.Combine (tbdFullpath, "assets");
                 string txtMdFullpath = Path.Combine (tbdFullpath, "text.md");
                 string infoFullpath = Path.Combine (tbdFullpath, "info.json");
-                DirectoryInfo di = Directory.CreateDirectory (tbdFullpath);
+                Directory.CreateDirectory (tbdFullpath);
                 Directory.CreateDirectory (assetsDirFullpath);
                 string assetsKeepFullpath = Path.Combine (assetsDirFullpath, ".keep");
                 if (!File.Exists (assetsKeepFullpath)) {
@@ -49,7 +49,6 @@ namespace migrate_textbundle {
             foreach (Match m in attLinkRegex.Matches (mdContent)) {
                 string attLink = m.Value;
                 bool isImgAttach = "!" == m.Groups [1].Value;
-                string littleTitle = m.Groups [2].Value;
                 string attFilename = m.Groups [3].Value;
                 string attFullpath = Path.Combine (isImgAttach ? config.imgsDir : config.attsDir, attFilename);
                 if (File.Exists (attFullpath) && !File.Exists (Path.Combine (assetsDir, attFilename))) {
