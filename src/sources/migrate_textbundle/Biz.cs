@@ -38,7 +38,7 @@ namespace migrate_textbundle {
                 Console.WriteLine ("，已完成");
             }
             long end = DateTime.Now.Ticks;
-            Console.WriteLine (string.Format ("迁移完成，用时：{0}秒", (end - start) / 1000 / 1000 / 10));
+            Console.WriteLine (string.Format ("迁移完成，用时：{0}秒", (end - start) / TimeSpan.TicksPerSecond));
             Console.ReadKey ();
         }
 
