@@ -67,8 +67,8 @@ namespace migrate_textbundle {
         }
 
         void getAllMapFullpaths (string currDir, List<string> mapFiles) {
-            string[] filesOrDirs = Directory.GetFiles (currDir);
-            foreach (string f in filesOrDirs) {
+            string[] files = Directory.GetFiles (currDir);
+            foreach (string f in files) {
                 if (f.EndsWith (".md")) {
                     mapFiles.Add (f);
                 }
